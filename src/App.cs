@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace ElveLix
+{
+    public partial class App : Application
+    {
+    }
+}
