@@ -527,7 +527,7 @@ public partial class MainWindow : Window
                 imageCount,
                 textCount.ToString(CultureInfo.InvariantCulture),
                 result.DisplayStatus,
-                IsHistory: true,
+                isHistory: true,
                 result.ResultAt));
         }
         ScheduleCountText.Text = $"예약 {activeScheduleCount}건 · 최근 이력 {histories.Count}건";
@@ -689,7 +689,7 @@ public partial class MainWindow : Window
         {
             // A title is filled in only while the title box is empty. It comes from the first
             // image's file name or the first non-blank line of text.
-            TitleBox.Text = window.Result.Type == SendElementType.Image
+            TitleBox.Text = window.Result.Type == ContentElementType.Image
                 ? Path.GetFileNameWithoutExtension(window.Result.ImagePaths[0])
                 : window.Result.Text.Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries).FirstOrDefault()?.Trim() ?? "메시지 발송";
         }
@@ -864,7 +864,7 @@ public partial class MainWindow : Window
         // Elements whose text is blank or whose image files are all gone are dropped before
         // copying. Clones are taken so that edits do not touch the source folder's list.
         var sourceElements = ContentElementStore.Read(source.Folder)
-            .Where(element => element.Type == SendElementType.Text
+            .Where(element => element.Type == ContentElementType.Text
                 ? !string.IsNullOrWhiteSpace(element.Text)
                 : element.ImagePaths.Any(File.Exists))
             .Select(element => element.Clone())
@@ -1039,7 +1039,7 @@ public partial class MainWindow : Window
         if (string.IsNullOrWhiteSpace(ChatRoomBox.Text) || ChatRoomBox.Text.Contains('|')) { MessageBox.Show("보낼 채팅방 이름을 입력하세요. | 문자는 사용할 수 없습니다.", "입력 확인"); return false; }
         if (SequenceGroupBox.Text.Contains('|')) { MessageBox.Show("연속 그룹 이름에는 | 문자를 사용할 수 없습니다.", "입력 확인"); return false; }
         var elements = ContentElements
-            .Where(element => element.Type == SendElementType.Text
+            .Where(element => element.Type == ContentElementType.Text
                 ? !string.IsNullOrWhiteSpace(element.Text)
                 : element.ImagePaths.Any(File.Exists))
             .Select(element => element.Clone())
@@ -1049,7 +1049,7 @@ public partial class MainWindow : Window
         // still be saved.
         if (when < DateTime.Now.AddMinutes(-1)) { MessageBox.Show("현재 이후의 발송 날짜와 시간을 선택하세요.", "입력 확인"); return false; }
         var firstElement = elements[0];
-        string defaultTitle = firstElement.Type == SendElementType.Image
+        string defaultTitle = firstElement.Type == ContentElementType.Image
             ? Path.GetFileNameWithoutExtension(firstElement.ImagePaths.First(File.Exists))
             : firstElement.Text.Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries).FirstOrDefault()?.Trim() ?? "메시지 발송";
         title = string.IsNullOrWhiteSpace(TitleBox.Text) ? SafeName(defaultTitle) : TitleBox.Text.Trim();
