@@ -548,7 +548,7 @@ public partial class MainWindow : Window
         var visibleItems = _allSchedules.Where(item => filter switch
         {
             "예약됨" => item.Status.StartsWith("예약됨", StringComparison.Ordinal),
-            "처리 중" => item.Status == "발송 처리 중",
+            "처리 중" => item.Status.StartsWith("발송 처리 중", StringComparison.Ordinal),
             "발송됨" => item.Status.StartsWith("발송됨", StringComparison.Ordinal),
             "발송 실패" => item.Status.StartsWith("발송 실패", StringComparison.Ordinal),
             "미발송" => item.Status.StartsWith("미발송", StringComparison.Ordinal),
