@@ -85,16 +85,34 @@ namespace ElveLix.Tests
         }
 
         [Fact]
-        public async Task RestoreWithNoStoredSessionFailsWithoutMessage()
+        public async Task RestoreFailsWithoutMessageWhenNothingIsStoredAndChecksAStoredSessionWithTheServer()
         {
             var service = ServiceAt(_server.Address);
             service.ClearSession();
 
-            AuthAttempt attempt = await service.TryRestoreAsync();
+            AuthAttempt nothingStored = await service.TryRestoreAsync();
 
-            Assert.False(attempt.Success);
-            Assert.Null(attempt.Message);
-            Assert.False(attempt.IsNetworkIssue);
+            Assert.False(nothingStored.Success);
+            Assert.Null(nothingStored.Message);
+            Assert.False(nothingStored.IsNetworkIssue);
+
+            string sessionFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "OB AutoSend", "auth.json");
+            Directory.CreateDirectory(Path.GetDirectoryName(sessionFile)!);
+            File.WriteAllText(sessionFile, "{\"token\":\"stored\",\"license\":{\"status\":\"active\",\"plan\":\"trial\",\"canAutoSend\":true}}");
+            try
+            {
+                // A stored session counts for nothing until the server confirms it.
+                AuthAttempt refused = await service.TryRestoreAsync();
+
+                Assert.False(refused.Success);
+                Assert.Null(refused.Session);
+                Assert.Equal(RefusalMessage, refused.Message);
+                Assert.False(refused.IsNetworkIssue);
+            }
+            finally
+            {
+                service.ClearSession();
+            }
         }
 
         private static AuthService ServiceAt(string address)
