@@ -1068,7 +1068,9 @@ public partial class MainWindow : Window
             ScheduleItem? existingItem = existingIndex >= 0 ? _allSchedules[existingIndex] : null;
             // Only when the group's lowest-ordered item (the leader) is moved do the other items
             // in the group move by the same amount. Their spacing is kept: a follower 5 minutes
-            // after the leader stays 5 minutes after it.
+            // after the leader stays 5 minutes after it. They move with the save below and move
+            // back if it fails.
+            TimeSpan followerOffset = TimeSpan.Zero;
             if (existingItem != null && !string.IsNullOrWhiteSpace(sequenceGroup)
                 && existingItem.SequenceOrder == _allSchedules
                     .Where(item => !item.IsHistory && item.SequenceGroup.Equals(sequenceGroup, StringComparison.OrdinalIgnoreCase))
@@ -1077,7 +1079,7 @@ public partial class MainWindow : Window
                     .Min()
                 && existingItem.When != when)
             {
-                ShiftFollowingSequenceTimes(sequenceGroup, existingItem.Folder, when - existingItem.When);
+                followerOffset = when - existingItem.When;
             }
             ContentElementStore.Write(folder, elements);
             // A chained item is stored with order 1 or higher. An item with no group is stored
@@ -1114,6 +1116,7 @@ public partial class MainWindow : Window
             }
             try
             {
+                ShiftFollowingSequenceTimes(sequenceGroup, folder, followerOffset);
                 if (existingIndex >= 0) _allSchedules[existingIndex] = savedItem;
                 else _allSchedules.Add(savedItem);
                 SaveSchedules();
@@ -1123,6 +1126,7 @@ public partial class MainWindow : Window
             }
             catch
             {
+                ShiftFollowingSequenceTimes(sequenceGroup, folder, -followerOffset);
                 if (existingIndex >= 0 && existingItem != null)
                 {
                     _allSchedules[existingIndex] = existingItem;
