@@ -47,9 +47,9 @@ namespace ElveLix
 
         private async Task RunAsync(Func<Task<AuthAttempt>> action)
         {
-            // Both buttons stay disabled until the attempt finishes, so a second click cannot
-            // start another login or trial meanwhile; the finally block re-enables them even if
-            // the action throws.
+            // Both buttons stay disabled until the attempt finishes, so a second click (or Enter
+            // in the password box) cannot start another login or trial meanwhile; the finally
+            // block re-enables them even if the action throws.
             LoginButton.IsEnabled = TrialButton.IsEnabled = false;
             MessageText.Visibility = Visibility.Collapsed;
             try
@@ -60,8 +60,8 @@ namespace ElveLix
                 {
                     Session = result.Session;
                     // Setting DialogResult closes the dialog; Session is set first so the caller
-                    // can read it afterwards.
-                    DialogResult = true;
+                    // can read it afterwards. A dialog already closed with 취소 stays closed.
+                    if (IsVisible) DialogResult = true;
                     return;
                 }
 
@@ -75,7 +75,7 @@ namespace ElveLix
 
         private void PasswordBox_KeyDown(object sender, KeyEventArgs e)
         {
-            if (e.Key == Key.Enter)
+            if (e.Key == Key.Enter && LoginButton.IsEnabled)
             {
                 Login_Click(sender, new RoutedEventArgs());
             }
