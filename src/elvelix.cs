@@ -1,11 +1,4 @@
 using System;
-using System.Net.Http;
-using System.Security.Cryptography;
-using System.Text.Encodings.Web;
-using System.Text.Json;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Threading;
 namespace ElveLix
 {
     public sealed class ScheduleItem
