@@ -10,7 +10,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using Microsoft.Win32;
 using ElveLix.Services;
 
 namespace ElveLix;
@@ -388,8 +387,7 @@ public partial class MainWindow : Window
     }
     private void SaveSettings()
     {
-        string path = SettingsFile;
-        WriteText(path, $"ChatRoom={_chatRoom}\nEnableSend={(_enableSend ? "1" : "0")}\nAutoOpenChatRoom={(_autoOpenChatRoom ? "1" : "0")}\nSkipAutoSendOffWarningDate={_skipAutoSendOffWarningDate:yyyy-MM-dd}\n");
+        WriteText(SettingsFile, $"ChatRoom={_chatRoom}\nEnableSend={(_enableSend ? "1" : "0")}\nAutoOpenChatRoom={(_autoOpenChatRoom ? "1" : "0")}\nSkipAutoSendOffWarningDate={_skipAutoSendOffWarningDate:yyyy-MM-dd}\n");
     }
     private string WriteMacroConfig()
     {
@@ -945,9 +943,8 @@ public partial class MainWindow : Window
         SetScheduledTime(scheduledAt);
         RefreshElements();
 
-        bool saved = SaveCurrentReservation(scheduledAt, createNew: false,
+        return SaveCurrentReservation(scheduledAt, createNew: false,
             out _, out _);
-        return saved;
     }
 
     private static bool IsEditableReservation(ScheduleItem item)
